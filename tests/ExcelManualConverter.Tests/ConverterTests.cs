@@ -125,6 +125,14 @@ namespace ExcelManualConverter.Tests
             Assert.Equal("", Run(Folder, "LINE12.CSV").Output);
         }
 
+        [Fact]
+        public void HideProcessStillConverts()
+        {
+            string Folder = SampleFolder(SampleLines);
+            Assert.Equal("", Run(Folder, "LINE12.CSV", "HIDE_PROCESS").Error);
+            Assert.Equal("ID_LIST", Saved(Folder).GetSheetName(0));
+        }
+
         // Row and Line change the sample: Line replaces that row, or with no Line the file ends
         // before that row.
         [Theory]
