@@ -42,7 +42,7 @@ namespace Microsoft.Office.Interop.Excel
         /// </summary>
         public _Worksheet ActiveSheet
         {
-            get { return Workbooks.All[Workbooks.All.Count - 1].ActiveSheet; }
+            get { return Workbooks.All[Workbooks.All.Count - 1].Worksheets.Active; }
         }
 
         public void Quit()
@@ -56,7 +56,7 @@ namespace Microsoft.Office.Interop.Excel
         internal readonly List<_Workbook> All = new List<_Workbook>();
 
         /// <summary>
-        /// Opens a CSV as Excel does: one sheet named after the file, one row a line, blank lines
+        /// Opens a CSV as Excel does: one sheet, one row a line, blank lines
         /// kept as empty rows, and each field entered as if typed. TextFieldParser would drop the
         /// blank lines and so move the rows below them, hence the split here.
         /// </summary>
@@ -64,8 +64,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             string Text = File.ReadAllText((string)Filename);
             _Workbook Workbook = Add();
-            _Worksheet Sheet = Workbook.ActiveSheet;
-            Sheet.Name = Path.GetFileNameWithoutExtension((string)Filename);
+            _Worksheet Sheet = Workbook.Worksheets.Active;
             StringBuilder Field = new StringBuilder();
             bool Quoted = false;
             int Row = 1;
@@ -130,11 +129,6 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         public Sheets Worksheets { get; } = new Sheets();
-
-        internal _Worksheet ActiveSheet
-        {
-            get { return Worksheets.Active; }
-        }
 
         /// <summary>
         /// Drops the workbook without saving it; Program.cs always closes with SaveChanges false.
