@@ -367,7 +367,7 @@ namespace ExcelManualConverter
 
             //Verify this is a corrosion gage file (not strictly necessary)
             string Product = GetExcelCell(SourceWorksheet, 1, 2, true);
-            if (Product.ToUpper() != "PRODUCT: 21-006")
+            if (Product?.ToUpper() != "PRODUCT: 21-006")
             {//if not, inform user file is not supported
                 Console.Error.WriteLine("Datalogger file not a corrosion gage file!");
                 GC.Collect();
@@ -403,9 +403,12 @@ namespace ExcelManualConverter
             //Create worksheets and get info for them
             DestinationWorksheet.Name = "ID_LIST";
             DestinationWorksheet2.Name = "GAGE_SETUP";
-            // Unlike the setups count, this parse is not caught, so a blank or non-numeric point
-            // count throws here.
-            SurveyPoints = Int32.Parse(GetExcelCell(SourceWorksheet, 3, 6, true));
+            if (Int32.TryParse(GetExcelCell(SourceWorksheet, 3, 6, true), out SurveyPoints) == false)
+            {
+                Console.Error.WriteLine("Invalid number of survey points!");
+                CurrentProcess_Exited(CurrentProcess, EventArgs.Empty);
+                return;
+            }
             string Description = GetExcelCell(SourceWorksheet, 5, 2, true);
             string Location = GetExcelCell(SourceWorksheet, 6, 2, true);
             string Inspector = GetExcelCell(SourceWorksheet, 7, 2, true);
@@ -694,11 +697,14 @@ namespace ExcelManualConverter
             {
                 // Drops the last four characters of the input path, so "C:\data\SURVEY.CSV"
                 // becomes "C:\data\SURVEY". Excel then adds the extension for the xlExcel8 format.
-                // A failed save is ignored so the Excel teardown below still runs.
                 DestinationWorkbook.SaveAs(ExcelWorkbookPath.Substring(0, ExcelWorkbookPath.Length - 4), Microsoft.Office.Interop.Excel.XlFileFormat.xlExcel8, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlSaveAsAccessMode.xlNoChange, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
             }
             catch (Exception) 
             { 
+                // The Excel teardown below still runs, and clearing Verbose keeps "Conversion
+                // completed" from being printed for a workbook that was not saved.
+                Console.Error.WriteLine("Workbook failed to save!");
+                Verbose = false;
             }
 
             // Collecting first lets the runtime wrappers for the many temporary Cells and Range

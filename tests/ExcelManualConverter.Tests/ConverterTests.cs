@@ -123,6 +123,13 @@ namespace ExcelManualConverter.Tests
             Assert.Equal(new[] { "0", "20", "40", "60", "80", "100\0" }, Lines(Run(Folder, "LINE12.CSV", "GET_PERCENT_DONE").Output));
             Assert.Equal(new[] { "Starting conversion" }, Lines(Run(Folder, "LINE12.CSV", "SEND_START").Output));
             Assert.Equal("", Run(Folder, "LINE12.CSV").Output);
+
+            // A save that fails is reported, and the conversion is not said to be complete.
+            File.Delete(Path.Combine(Folder, "LINE12.xls"));
+            Directory.CreateDirectory(Path.Combine(Folder, "LINE12.xls"));
+            (string Output, string Error) Failed = Run(Folder, "LINE12.CSV", "VERBOSE");
+            Assert.Equal("Workbook failed to save!\n", Failed.Error);
+            Assert.Equal(Verbose.SkipLast(1), Lines(Failed.Output));
         }
 
         [Fact]
@@ -142,6 +149,8 @@ namespace ExcelManualConverter.Tests
         [InlineData("LINE12.CSV", 1, "UFH: 2,Product: 21-006", "Invalid UFH!")]
         [InlineData("LINE12.CSV", 3, "LINE12.CSV,AUTO,1.05,IN,12345,5,2,0,12/01/2026,10:15:00", "The AUTO file type is not supported!")]
         [InlineData("LINE12.CSV", 1, "UFH: 1,Product: 21-007", "Datalogger file not a corrosion gage file!")]
+        [InlineData("LINE12.CSV", 1, "UFH: 1,", "Datalogger file not a corrosion gage file!")]
+        [InlineData("LINE12.CSV", 3, "LINE12.CSV,MANUAL,1.05,IN,12345,,2,0,12/01/2026,10:15:00", "Invalid number of survey points!")]
         [InlineData("LINE12.CSV", 33, null, "End of B-scan not found!")]
         [InlineData("LINE12.CSV", 39, null, "End of A-scan not found!")]
         [InlineData("LINE12.CSV", 3, "LINE12.CSV,MANUAL,1.05,IN,12345,5,,0,12/01/2026,10:15:00", "Invalid number of setups!")]
