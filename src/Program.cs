@@ -203,6 +203,7 @@ namespace ExcelManualConverter
 
                 Marshal.ReleaseComObject(SourceWorksheet);
                 Marshal.ReleaseComObject(DestinationWorksheet);
+                Marshal.ReleaseComObject(DestinationWorksheet2);
 
                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -310,6 +311,8 @@ namespace ExcelManualConverter
             catch (Exception e)
             {
                 Console.Error.WriteLine("Workbook failed to create!");
+                Source?.Quit();
+                Destination?.Quit();
                 return;
             }
             ExcelDataTypesInitialized = true;
@@ -323,6 +326,7 @@ namespace ExcelManualConverter
 
                 Marshal.ReleaseComObject(SourceWorksheet);
                 Marshal.ReleaseComObject(DestinationWorksheet);
+                Marshal.ReleaseComObject(DestinationWorksheet2);
 
                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -349,6 +353,7 @@ namespace ExcelManualConverter
 
                 Marshal.ReleaseComObject(SourceWorksheet);
                 Marshal.ReleaseComObject(DestinationWorksheet);
+                Marshal.ReleaseComObject(DestinationWorksheet2);
 
                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -375,6 +380,7 @@ namespace ExcelManualConverter
 
                 Marshal.ReleaseComObject(SourceWorksheet);
                 Marshal.ReleaseComObject(DestinationWorksheet);
+                Marshal.ReleaseComObject(DestinationWorksheet2);
 
                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -518,6 +524,7 @@ namespace ExcelManualConverter
 
                                 Marshal.ReleaseComObject(SourceWorksheet);
                                 Marshal.ReleaseComObject(DestinationWorksheet);
+                                Marshal.ReleaseComObject(DestinationWorksheet2);
 
                                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -581,6 +588,7 @@ namespace ExcelManualConverter
 
                 Marshal.ReleaseComObject(SourceWorksheet);
                 Marshal.ReleaseComObject(DestinationWorksheet);
+                Marshal.ReleaseComObject(DestinationWorksheet2);
 
                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -645,6 +653,7 @@ namespace ExcelManualConverter
 
                         Marshal.ReleaseComObject(SourceWorksheet);
                         Marshal.ReleaseComObject(DestinationWorksheet);
+                        Marshal.ReleaseComObject(DestinationWorksheet2);
 
                         DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                         SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -714,6 +723,7 @@ namespace ExcelManualConverter
 
             Marshal.ReleaseComObject(SourceWorksheet);
             Marshal.ReleaseComObject(DestinationWorksheet);
+            Marshal.ReleaseComObject(DestinationWorksheet2);
 
             // Closing with false discards unsaved changes. The destination has already been saved,
             // and the source CSV is never written back.
