@@ -726,7 +726,7 @@ namespace ExcelManualConverter
             Marshal.ReleaseComObject(DestinationWorksheet2);
 
             // Closing with false discards unsaved changes. The destination has already been saved,
-            // and the source CSV is never written back.
+            // or its failed save reported, and the source CSV is never written back.
             DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
             SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
 

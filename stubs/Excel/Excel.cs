@@ -212,7 +212,6 @@ namespace Microsoft.Office.Interop.Excel
         public _Worksheet Add(object Before, object After, object Count, object Type)
         {
             _Worksheet Sheet = new _Worksheet();
-            Sheet.Name = "Sheet" + (All.Count + 1);
             All.Insert(Active == null ? 0 : All.IndexOf(Active), Sheet);
             Active = Sheet;
             return Sheet;
