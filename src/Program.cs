@@ -229,7 +229,7 @@ namespace ExcelManualConverter
             bool Visible = false;
             bool Get_Percent_Done = false;
             // SEND_START only causes "Starting conversion" to be printed.
-            bool Dumb_Pipe = false;
+            bool Send_Start = false;
 
             System.Diagnostics.Process CurrentProcess = System.Diagnostics.Process.GetCurrentProcess();
             CurrentProcess.EnableRaisingEvents = true;
@@ -282,7 +282,7 @@ namespace ExcelManualConverter
                                 Get_Percent_Done = true;
                                 break;
                             case 3://SEND_START
-                                Dumb_Pipe = true;
+                                Send_Start = true;
                                 break;
                             case 4://HIDE_PROCESS
                                 // nCmdShow 0 is SW_HIDE, which hides this process's main window.
@@ -401,7 +401,7 @@ namespace ExcelManualConverter
             Destination.Visible = Visible;
             
             //Verbose
-            if (Dumb_Pipe || Verbose)
+            if (Send_Start || Verbose)
             {
                 Console.WriteLine("Starting conversion");
             }
