@@ -34,160 +34,160 @@ namespace ExcelManualConverter
         private static Microsoft.Office.Interop.Excel._Worksheet DestinationWorksheet2;
         private static Microsoft.Office.Interop.Excel._Worksheet DestinationWorksheet;
 
-        public static void SetExcelRangeData(Microsoft.Office.Interop.Excel._Worksheet Worksheets, int Row, int Column, Microsoft.Office.Interop.Excel.Range NewRange)
+        public static void SetExcelRangeData(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row, int Column, Microsoft.Office.Interop.Excel.Range NewRange)
         {
-            Worksheets.Cells[Row, Column] = NewRange;
+            Worksheet.Cells[Row, Column] = NewRange;
         }
 
-        public static Microsoft.Office.Interop.Excel.Range GetExcelRangeData(Microsoft.Office.Interop.Excel._Worksheet Worksheets, int Row, int Column)
+        public static Microsoft.Office.Interop.Excel.Range GetExcelRangeData(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row, int Column)
         {
-            return Worksheets.Cells[Row, Column];
+            return Worksheet.Cells[Row, Column];
         }
 
-        public static void SetExcelCellFontName(Microsoft.Office.Interop.Excel._Worksheet Worksheets, int Row, int Column, string Font)
+        public static void SetExcelCellFontName(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row, int Column, string Font)
         {
-            Microsoft.Office.Interop.Excel.Range Range = GetExcelRangeData(Worksheets, Row, Column);
+            Microsoft.Office.Interop.Excel.Range Range = GetExcelRangeData(Worksheet, Row, Column);
             Range.Font.Name = Font;
-            SetExcelRangeData(Worksheets, Row, Column, Range);
+            SetExcelRangeData(Worksheet, Row, Column, Range);
         }
 
-        public static void MergeRange(Microsoft.Office.Interop.Excel._Worksheet Worksheets, int Row1, int Column1, int Row2, int Column2)
+        public static void MergeRange(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row1, int Column1, int Row2, int Column2)
         {
             // Merge(true) merges each row of the range separately. All ranges here span a single
             // row.
-            Worksheets.Range[Worksheets.Cells[Row1, Column1], Worksheets.Cells[Row2, Column2]].Merge(true);
+            Worksheet.Range[Worksheet.Cells[Row1, Column1], Worksheet.Cells[Row2, Column2]].Merge(true);
         }
 
-        public static void SetExcelCellFormat(Microsoft.Office.Interop.Excel._Worksheet Worksheets, int Row, int Column, string Format)
+        public static void SetExcelCellFormat(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row, int Column, string Format)
         {
             // A number format changes only how numeric cells look. Cells stored as text through
             // the apostrophe prefix are unaffected.
-            Worksheets.Cells[Row, Column].NumberFormat = Format;
+            Worksheet.Cells[Row, Column].NumberFormat = Format;
         }
 
-        public static void SetExcelCellJustification(Microsoft.Office.Interop.Excel._Worksheet Worksheets, int Row, int Column, Microsoft.Office.Interop.Excel.XlHAlign Alignment)
+        public static void SetExcelCellJustification(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row, int Column, Microsoft.Office.Interop.Excel.XlHAlign Alignment)
         {
-            Microsoft.Office.Interop.Excel.Range Range = GetExcelRangeData(Worksheets, Row, Column);
+            Microsoft.Office.Interop.Excel.Range Range = GetExcelRangeData(Worksheet, Row, Column);
             Range.HorizontalAlignment = Alignment;
-            SetExcelRangeData(Worksheets, Row, Column, Range);
+            SetExcelRangeData(Worksheet, Row, Column, Range);
         }
 
-        public static void SetExcelCellFontSize(Microsoft.Office.Interop.Excel._Worksheet Worksheets, int Row, int Column, int Size)
+        public static void SetExcelCellFontSize(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row, int Column, int Size)
         {
-            Microsoft.Office.Interop.Excel.Range Range = GetExcelRangeData(Worksheets, Row, Column);
+            Microsoft.Office.Interop.Excel.Range Range = GetExcelRangeData(Worksheet, Row, Column);
             Range.Font.Size = Size;
-            SetExcelRangeData(Worksheets, Row, Column, Range);
+            SetExcelRangeData(Worksheet, Row, Column, Range);
         }
 
-        public static void SetExcelCellFontBold(Microsoft.Office.Interop.Excel._Worksheet Worksheets, int Row, int Column, bool FontBold)
+        public static void SetExcelCellFontBold(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row, int Column, bool FontBold)
         {
-            Microsoft.Office.Interop.Excel.Range Range = GetExcelRangeData(Worksheets, Row, Column);
+            Microsoft.Office.Interop.Excel.Range Range = GetExcelRangeData(Worksheet, Row, Column);
             Range.Font.Bold = FontBold;
-            SetExcelRangeData(Worksheets, Row, Column, Range);
+            SetExcelRangeData(Worksheet, Row, Column, Range);
         }
 
         /// <summary>
         /// Value2 = true reads Value2, where dates are serial numbers. Otherwise Value is read.
         /// Returns null for an empty cell.
         /// </summary>
-        public static string GetExcelCell(Microsoft.Office.Interop.Excel._Worksheet Worksheets, int Row, int Column, bool Value2)
+        public static string GetExcelCell(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row, int Column, bool Value2)
         {
             string RetVal = null;
 
             if(Value2 == false)
             {
-                if (Worksheets.Cells[Row, Column] != null && Worksheets.Cells[Row, Column].Value != null)
+                if (Worksheet.Cells[Row, Column] != null && Worksheet.Cells[Row, Column].Value != null)
                 {
-                    RetVal = Worksheets.Cells[Row, Column].Value.ToString();
+                    RetVal = Worksheet.Cells[Row, Column].Value.ToString();
                 }
             }
             else
             {
-                if (Worksheets.Cells[Row, Column] != null && Worksheets.Cells[Row, Column].Value2 != null)
+                if (Worksheet.Cells[Row, Column] != null && Worksheet.Cells[Row, Column].Value2 != null)
                 {
-                    RetVal = Worksheets.Cells[Row, Column].Value2.ToString();
+                    RetVal = Worksheet.Cells[Row, Column].Value2.ToString();
                 }
             }
 
             return RetVal;
         }
 
-        public static void SetExcelCell(Microsoft.Office.Interop.Excel._Worksheet Worksheets, int Row, int Column, string Data)
+        public static void SetExcelCell(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row, int Column, string Data)
         {
             // A leading apostrophe in Data makes Excel store the text as typed instead of
             // converting it to a number or date.
-            Worksheets.Cells[Row, Column].Value2 = Data;
+            Worksheet.Cells[Row, Column].Value2 = Data;
         }
 
         /// <summary>
         /// Lays out rows 1 to 6 across eight columns. Labels sit in columns 1-2 and 5-6, values in
         /// 3-4 and 7-8, and row 1 is a centered title merged across all eight.
         /// </summary>
-        private static void WriteHeaderInformation(Microsoft.Office.Interop.Excel._Worksheet Worksheets, string HeaderString, string Filename, string DateCreated, string Description, string Filetype, string Location, string Inspector, string CellFormatString)
+        private static void WriteHeaderInformation(Microsoft.Office.Interop.Excel._Worksheet Worksheet, string HeaderString, string Filename, string DateCreated, string Description, string Filetype, string Location, string Inspector, string CellFormatString)
         {
-            SetExcelCell(Worksheets, 1, 1, HeaderString);
-            SetExcelCellFontBold(Worksheets, 1, 1, true);
-            SetExcelCellJustification(Worksheets, 1, 1, Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter);
-            MergeRange(Worksheets, 1, 1, 1, 8);
+            SetExcelCell(Worksheet, 1, 1, HeaderString);
+            SetExcelCellFontBold(Worksheet, 1, 1, true);
+            SetExcelCellJustification(Worksheet, 1, 1, Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter);
+            MergeRange(Worksheet, 1, 1, 1, 8);
             
-            SetExcelCell(Worksheets, 3, 1, "'The Survey Name:");
-            SetExcelCellFontBold(Worksheets, 3, 1, true);
-            MergeRange(Worksheets, 3, 1, 3, 2);
+            SetExcelCell(Worksheet, 3, 1, "'The Survey Name:");
+            SetExcelCellFontBold(Worksheet, 3, 1, true);
+            MergeRange(Worksheet, 3, 1, 3, 2);
             // Drops the last four characters of the file name from the survey, so "LINE12.CSV"
             // becomes "LINE12".
-            SetExcelCell(Worksheets, 3, 3, "'" + Filename.Substring(0, Filename.Length - 4));
-            SetExcelCellFormat(Worksheets, 3, 3, CellFormatString);
-            MergeRange(Worksheets, 3, 3, 3, 4);
+            SetExcelCell(Worksheet, 3, 3, "'" + Filename.Substring(0, Filename.Length - 4));
+            SetExcelCellFormat(Worksheet, 3, 3, CellFormatString);
+            MergeRange(Worksheet, 3, 3, 3, 4);
             
-            SetExcelCell(Worksheets, 3, 5, "'Survey Date:");
-            SetExcelCellFontBold(Worksheets, 3, 5, true);
-            MergeRange(Worksheets, 3, 5, 3, 6);
-            SetExcelCell(Worksheets, 3, 7, "'" + DateCreated);
-            SetExcelCellFormat(Worksheets, 3, 7, CellFormatString);
-            MergeRange(Worksheets, 3, 7, 3, 8);
+            SetExcelCell(Worksheet, 3, 5, "'Survey Date:");
+            SetExcelCellFontBold(Worksheet, 3, 5, true);
+            MergeRange(Worksheet, 3, 5, 3, 6);
+            SetExcelCell(Worksheet, 3, 7, "'" + DateCreated);
+            SetExcelCellFormat(Worksheet, 3, 7, CellFormatString);
+            MergeRange(Worksheet, 3, 7, 3, 8);
 
-            SetExcelCell(Worksheets, 4, 1, "'Survey Description:");
-            SetExcelCellFontBold(Worksheets, 4, 1, true);
-            MergeRange(Worksheets, 4, 1, 4, 2);
-            SetExcelCell(Worksheets, 4, 3, "'" + Description);
-            SetExcelCellFormat(Worksheets, 4, 3, CellFormatString);
-            MergeRange(Worksheets, 4, 3, 4, 4);
+            SetExcelCell(Worksheet, 4, 1, "'Survey Description:");
+            SetExcelCellFontBold(Worksheet, 4, 1, true);
+            MergeRange(Worksheet, 4, 1, 4, 2);
+            SetExcelCell(Worksheet, 4, 3, "'" + Description);
+            SetExcelCellFormat(Worksheet, 4, 3, CellFormatString);
+            MergeRange(Worksheet, 4, 3, 4, 4);
 
-            SetExcelCell(Worksheets, 4, 5, "'Survey Mode:");
-            SetExcelCellFontBold(Worksheets, 4, 5, true);
-            MergeRange(Worksheets, 4, 5, 4, 6);
-            SetExcelCell(Worksheets, 4, 7, "'CTG");
-            SetExcelCellFormat(Worksheets, 4, 7, CellFormatString);
-            MergeRange(Worksheets, 4, 7, 4, 8);
+            SetExcelCell(Worksheet, 4, 5, "'Survey Mode:");
+            SetExcelCellFontBold(Worksheet, 4, 5, true);
+            MergeRange(Worksheet, 4, 5, 4, 6);
+            SetExcelCell(Worksheet, 4, 7, "'CTG");
+            SetExcelCellFormat(Worksheet, 4, 7, CellFormatString);
+            MergeRange(Worksheet, 4, 7, 4, 8);
 
-            SetExcelCell(Worksheets, 5, 1, "'Survey Type:");
-            SetExcelCellFontBold(Worksheets, 5, 1, true);
-            MergeRange(Worksheets, 5, 1, 5, 2);
-            SetExcelCell(Worksheets, 5, 3, "'" + Filetype);
-            SetExcelCellFormat(Worksheets, 5, 3, CellFormatString);
-            MergeRange(Worksheets, 5, 3, 5, 4);
+            SetExcelCell(Worksheet, 5, 1, "'Survey Type:");
+            SetExcelCellFontBold(Worksheet, 5, 1, true);
+            MergeRange(Worksheet, 5, 1, 5, 2);
+            SetExcelCell(Worksheet, 5, 3, "'" + Filetype);
+            SetExcelCellFormat(Worksheet, 5, 3, CellFormatString);
+            MergeRange(Worksheet, 5, 3, 5, 4);
 
-            SetExcelCell(Worksheets, 5, 5, "'Erase Protection:");
-            SetExcelCellFontBold(Worksheets, 5, 5, true);
-            MergeRange(Worksheets, 5, 5, 5, 6);
-            SetExcelCell(Worksheets, 5, 7, "'False");
-            SetExcelCellFormat(Worksheets, 5, 7, CellFormatString);
-            MergeRange(Worksheets, 5, 7, 5, 8);
+            SetExcelCell(Worksheet, 5, 5, "'Erase Protection:");
+            SetExcelCellFontBold(Worksheet, 5, 5, true);
+            MergeRange(Worksheet, 5, 5, 5, 6);
+            SetExcelCell(Worksheet, 5, 7, "'False");
+            SetExcelCellFormat(Worksheet, 5, 7, CellFormatString);
+            MergeRange(Worksheet, 5, 7, 5, 8);
 
-            SetExcelCell(Worksheets, 6, 1, "'Location Note:");
-            SetExcelCellFontBold(Worksheets, 6, 1, true);
-            MergeRange(Worksheets, 6, 1, 6, 2);
+            SetExcelCell(Worksheet, 6, 1, "'Location Note:");
+            SetExcelCellFontBold(Worksheet, 6, 1, true);
+            MergeRange(Worksheet, 6, 1, 6, 2);
 
-            SetExcelCell(Worksheets, 6, 3, "'" + Location);
-            SetExcelCellFormat(Worksheets, 6, 3, CellFormatString);
-            MergeRange(Worksheets, 6, 3, 6, 4);
+            SetExcelCell(Worksheet, 6, 3, "'" + Location);
+            SetExcelCellFormat(Worksheet, 6, 3, CellFormatString);
+            MergeRange(Worksheet, 6, 3, 6, 4);
 
-            SetExcelCell(Worksheets, 6, 5, "'Inspector ID:");
-            SetExcelCellFontBold(Worksheets, 6, 5, true);
-            MergeRange(Worksheets, 6, 5, 6, 6);
-            SetExcelCell(Worksheets, 6, 7, "'" + Inspector);
-            SetExcelCellFormat(Worksheets, 6, 7, CellFormatString);
-            MergeRange(Worksheets, 6, 7, 6, 8);
+            SetExcelCell(Worksheet, 6, 5, "'Inspector ID:");
+            SetExcelCellFontBold(Worksheet, 6, 5, true);
+            MergeRange(Worksheet, 6, 5, 6, 6);
+            SetExcelCell(Worksheet, 6, 7, "'" + Inspector);
+            SetExcelCellFormat(Worksheet, 6, 7, CellFormatString);
+            MergeRange(Worksheet, 6, 7, 6, 8);
         }
 
         /// <summary>
