@@ -31,7 +31,7 @@ namespace ExcelManualConverter
         private static Microsoft.Office.Interop.Excel._Worksheet SourceWorksheet;
 
         private static Microsoft.Office.Interop.Excel._Workbook DestinationWorkbook;
-        private static Microsoft.Office.Interop.Excel._Worksheet DestinationWorksheet2;
+        private static Microsoft.Office.Interop.Excel._Worksheet DestinationSetupWorksheet;
         private static Microsoft.Office.Interop.Excel._Worksheet DestinationWorksheet;
 
         public static void SetExcelRangeData(Microsoft.Office.Interop.Excel._Worksheet Worksheet, int Row, int Column, Microsoft.Office.Interop.Excel.Range NewRange)
@@ -203,7 +203,7 @@ namespace ExcelManualConverter
 
                 Marshal.ReleaseComObject(SourceWorksheet);
                 Marshal.ReleaseComObject(DestinationWorksheet);
-                Marshal.ReleaseComObject(DestinationWorksheet2);
+                Marshal.ReleaseComObject(DestinationSetupWorksheet);
 
                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -305,7 +305,7 @@ namespace ExcelManualConverter
                 DestinationWorkbook = Destination.Workbooks.Add();
                 // The default sheet of the new workbook becomes GAGE_SETUP. Worksheets.Add with no
                 // position inserts before the active sheet, so ID_LIST becomes the first tab.
-                DestinationWorksheet2 = Destination.ActiveSheet;
+                DestinationSetupWorksheet = Destination.ActiveSheet;
                 DestinationWorksheet = DestinationWorkbook.Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
             }
             catch (Exception e)
@@ -326,7 +326,7 @@ namespace ExcelManualConverter
 
                 Marshal.ReleaseComObject(SourceWorksheet);
                 Marshal.ReleaseComObject(DestinationWorksheet);
-                Marshal.ReleaseComObject(DestinationWorksheet2);
+                Marshal.ReleaseComObject(DestinationSetupWorksheet);
 
                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -353,7 +353,7 @@ namespace ExcelManualConverter
 
                 Marshal.ReleaseComObject(SourceWorksheet);
                 Marshal.ReleaseComObject(DestinationWorksheet);
-                Marshal.ReleaseComObject(DestinationWorksheet2);
+                Marshal.ReleaseComObject(DestinationSetupWorksheet);
 
                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -380,7 +380,7 @@ namespace ExcelManualConverter
 
                 Marshal.ReleaseComObject(SourceWorksheet);
                 Marshal.ReleaseComObject(DestinationWorksheet);
-                Marshal.ReleaseComObject(DestinationWorksheet2);
+                Marshal.ReleaseComObject(DestinationSetupWorksheet);
 
                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -408,7 +408,7 @@ namespace ExcelManualConverter
                         
             //Create worksheets and get info for them
             DestinationWorksheet.Name = "ID_LIST";
-            DestinationWorksheet2.Name = "GAGE_SETUP";
+            DestinationSetupWorksheet.Name = "GAGE_SETUP";
             if (Int32.TryParse(GetExcelCell(SourceWorksheet, 3, 6, true), out SurveyPoints) == false)
             {
                 Console.Error.WriteLine("Invalid number of survey points!");
@@ -524,7 +524,7 @@ namespace ExcelManualConverter
 
                                 Marshal.ReleaseComObject(SourceWorksheet);
                                 Marshal.ReleaseComObject(DestinationWorksheet);
-                                Marshal.ReleaseComObject(DestinationWorksheet2);
+                                Marshal.ReleaseComObject(DestinationSetupWorksheet);
 
                                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -570,7 +570,7 @@ namespace ExcelManualConverter
             }
 
             //Write Setup worksheet information
-            WriteHeaderInformation(DestinationWorksheet2, "Setup", Filename, DateCreated, Description, Filetype2, Location, Inspector, "General");
+            WriteHeaderInformation(DestinationSetupWorksheet, "Setup", Filename, DateCreated, Description, Filetype2, Location, Inspector, "General");
 
             //Check for number of setups
             int NumSetups;
@@ -588,7 +588,7 @@ namespace ExcelManualConverter
 
                 Marshal.ReleaseComObject(SourceWorksheet);
                 Marshal.ReleaseComObject(DestinationWorksheet);
-                Marshal.ReleaseComObject(DestinationWorksheet2);
+                Marshal.ReleaseComObject(DestinationSetupWorksheet);
 
                 DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                 SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -653,7 +653,7 @@ namespace ExcelManualConverter
 
                         Marshal.ReleaseComObject(SourceWorksheet);
                         Marshal.ReleaseComObject(DestinationWorksheet);
-                        Marshal.ReleaseComObject(DestinationWorksheet2);
+                        Marshal.ReleaseComObject(DestinationSetupWorksheet);
 
                         DestinationWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
                         SourceWorkbook.Close(false, System.Reflection.Missing.Value, System.Reflection.Missing.Value);
@@ -684,7 +684,7 @@ namespace ExcelManualConverter
                     {
                         // Blank cells are skipped. Values are copied as plain strings, without the
                         // apostrophe prefix used on the measurements sheet.
-                        SetExcelCell(DestinationWorksheet2, 8 + SetupNumber, I + 1, ExcelCell);
+                        SetExcelCell(DestinationSetupWorksheet, 8 + SetupNumber, I + 1, ExcelCell);
                     }
                 }
             }
@@ -723,7 +723,7 @@ namespace ExcelManualConverter
 
             Marshal.ReleaseComObject(SourceWorksheet);
             Marshal.ReleaseComObject(DestinationWorksheet);
-            Marshal.ReleaseComObject(DestinationWorksheet2);
+            Marshal.ReleaseComObject(DestinationSetupWorksheet);
 
             // Closing with false discards unsaved changes. The destination has already been saved,
             // or its failed save reported, and the source CSV is never written back.
