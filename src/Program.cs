@@ -423,11 +423,10 @@ namespace ExcelManualConverter
             string DateCreated = GetExcelCell(SourceWorksheet, 3, 9, false);
             string Time = GetExcelCell(SourceWorksheet, 3, 10, false);
             string Filename = GetExcelCell(SourceWorksheet, 3, 1, true);
-            string Filetype2 = GetExcelCell(SourceWorksheet, 3, 2, true);
             string SetupsNumString = GetExcelCell(SourceWorksheet, 3, 7, false);
 
             //Writer header info to sheet
-            WriteHeaderInformation(DestinationWorksheet, "Measurements", Filename, DateCreated, Description, Filetype2, Location, Inspector, "0.000");
+            WriteHeaderInformation(DestinationWorksheet, "Measurements", Filename, DateCreated, Description, Filetype, Location, Inspector, "0.000");
 
             //Write measurement column headers to Destination worksheet
             for (int A = 0; A < 18; A++)
@@ -570,7 +569,7 @@ namespace ExcelManualConverter
             }
 
             //Write Setup worksheet information
-            WriteHeaderInformation(DestinationSetupWorksheet, "Setup", Filename, DateCreated, Description, Filetype2, Location, Inspector, "General");
+            WriteHeaderInformation(DestinationSetupWorksheet, "Setup", Filename, DateCreated, Description, Filetype, Location, Inspector, "General");
 
             //Check for number of setups
             int NumSetups;
