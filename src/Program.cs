@@ -620,22 +620,22 @@ namespace ExcelManualConverter
                 }
 
                 //Check and make sure everything is as expected
-                string TempStringA = GetExcelCell(SourceWorksheet, SurveyPoints + 28 + RowMergePadding, 1, false);
+                string SetupsHeader = GetExcelCell(SourceWorksheet, SurveyPoints + 28 + RowMergePadding, 1, false);
                 // Fast path: the header is already at the expected row, so no search is needed.
-                if (TempStringA != "SETUP #")//if this isn't the corect string
+                if (SetupsHeader != "SETUP #")//if this isn't the corect string
                 {
                     bool SetupsFound = false;
 
                     //Look through the next 1000 lines.
-                    for (int TempInt = 0; TempInt < 1000; TempInt++)
+                    for (int Line = 0; Line < 1000; Line++)
                     {
                         // Each pass reads one row further because RowMergePadding is incremented
                         // at the bottom of the loop. When "SETUP #" is found, RowMergePadding
                         // points exactly at that row, which the copy loop below relies on.
-                        TempStringA = GetExcelCell(SourceWorksheet, SurveyPoints + 28 + RowMergePadding, 1, false);
-                        if (TempStringA != null)//if not blank
+                        SetupsHeader = GetExcelCell(SourceWorksheet, SurveyPoints + 28 + RowMergePadding, 1, false);
+                        if (SetupsHeader != null)//if not blank
                         {
-                            if (TempStringA == "SETUP #")
+                            if (SetupsHeader == "SETUP #")
                             {
                                 SetupsFound = true;
                                 break;
