@@ -308,7 +308,7 @@ namespace ExcelManualConverter
                 DestinationSetupWorksheet = Destination.ActiveSheet;
                 DestinationWorksheet = DestinationWorkbook.Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Console.Error.WriteLine("Workbook failed to create!");
                 Source?.Quit();
@@ -553,7 +553,7 @@ namespace ExcelManualConverter
                 if (Get_Percent_Done == true || Verbose == true)
                 {
                     //Write percent done to standard out string
-                    uint percent_done = (uint)((((double)B) / ((double)SurveyPoints)) * 100);
+                    uint percent_done = (uint)((double)B / SurveyPoints * 100);
 
                     if (Verbose == true)
                     {
